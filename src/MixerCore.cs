@@ -449,14 +449,14 @@ public sealed class MixerCore
             inputStatic.TryGetValue(c, out var owner);
             float peak = _inMeter[c];
             raw[c] = new InputReading(
-                Index: c,
+                Channel: c,
                 Peak: Math.Round(peak, 5),
-                Db: peak <= 1e-7f ? -99.0 : Math.Round(20.0 * Math.Log10(peak), 1),
-                Position: Math.Round(MeterPosition(peak), 3),
-                Slot: owner?.N ?? 0,
-                Id: owner?.Id ?? "",
-                Source: owner?.Label ?? "(unmapped)",
-                Mode: owner == null ? "" : owner.In.Length > 1 && owner.In[1] == c ? "R" : owner.In.Length > 1 ? "L" : "M");
+                Dbfs: peak <= 1e-7f ? -99.0 : Math.Round(20.0 * Math.Log10(peak), 1),
+                Meter: Math.Round(MeterPosition(peak), 3),
+                StripN: owner?.N ?? 0,
+                StripId: owner?.Id ?? "",
+                StripLabel: owner?.Label ?? "(unmapped)",
+                Leg: owner == null ? "" : owner.In.Length > 1 && owner.In[1] == c ? "R" : owner.In.Length > 1 ? "L" : "M");
         }
         return raw;
     }
@@ -466,30 +466,30 @@ public sealed class MixerCore
     /// MeterPosition of each leg's last block peak (0 at true silence).
     /// </summary>
     public MixMinusReading[] MixMinusScan() => _mixMinus.Select(m => new MixMinusReading(
-        Slot: m.ExcludeN,
-        Outs: m.Out,
-        L: Math.Round(MeterPosition(m.PeakL), 3),
-        R: Math.Round(MeterPosition(m.PeakR), 3))).ToArray();
+        ExcludesChannel: m.ExcludeN,
+        Out: m.Out,
+        MeterL: Math.Round(MeterPosition(m.PeakL), 3),
+        MeterR: Math.Round(MeterPosition(m.PeakR), 3))).ToArray();
 
     /// <summary>
     /// Mutate one strip's operational fields in place. Every write is a simple member store,
     /// so no locks are taken. Spare strips (no id, or kind "spare") and unknown channel numbers
     /// are refused.
     /// </summary>
-    public bool TrySet(int n, bool? on, bool? pgm, bool? aud, bool? utl, bool? cue, double? gain)
+    public bool TrySet(int n, bool? live, bool? pgm, bool? aud, bool? utl, bool? cue, double? fader)
     {
         var s = _strips.FirstOrDefault(x => x.N == n);
         if (s is null || s.Spare) return false; // spare / unwired = read-only (verb: "spare")
         // Fields are only changed when a value is given; a null argument leaves the field as it
         // was.
-        if (on is { } v) s.On = v;
+        if (live is { } v) s.On = v;
         if (pgm is { } p) s.Pgm = p;
         if (aud is { } a) s.Aud = a;
         if (utl is { } u) s.Utl = u;
         if (cue is { } c) s.Cue = c;
         // Sets only the target position; Process ramps the applied gain toward it using
         // SmoothingMs.
-        if (gain is { } g) s.GainPos = (float)Math.Clamp(g, 0.0, 1.0);   // [0,1]; fader ramp smooths gain changes
+        if (fader is { } g) s.GainPos = (float)Math.Clamp(g, 0.0, 1.0);   // [0,1]; fader ramp smooths gain changes
         return true;
     }
 
