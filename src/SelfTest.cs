@@ -182,7 +182,7 @@ public static class SelfTest
 
         // Logarithmic: the middle of the travel must NOT be halfway in gain.
         var mid = FaderLaw.ToLinear(0.375, f); // halfway between silence and unity
-        // At 0.375, half the travel to unity, the law gives about -20 dB from the -10
+        // At 0.375, half the travel to unity, the law gives about -15 dB from the -10
         // dB-per-quarter taper shown by the half-fader check; a linear fader would give about 0.5,
         // so the 0.2 bound separates the two.
         Check("taper is logarithmic, not linear", mid < 0.2, $"gain at half-travel-to-unity = {mid:F4} (linear fader would be ~0.5)");
@@ -583,12 +583,12 @@ public static class SelfTest
         Check("mono strip is labelled as a mono leg", scan[0].Leg == "M", $"in0 leg = {scan[0].Leg}");
 
         // An input nothing is mapped to must read as unmapped, not be hidden.
+        // Strip 1 moves from input 0 to input 4, so input 0 is left unmapped.
+        cfg.Channels[0].In = new[] { 4 };
         var core2 = new MixerCore(cfg, Fs);
-        // In TestConfig every input 0-3 is mapped, so this list can be empty and All then passes
-        // vacuously; the check only bites on a config with spare inputs.
         var unmapped = core2.InputScan().Where(i => i.StripN == 0).ToList();
         Check("unmapped inputs are reported as unmapped, not hidden",
-            unmapped.All(u => u.StripLabel == "(unmapped)"), $"{unmapped.Count} unmapped input(s)");
+            unmapped.Count == 1 && unmapped[0].Channel == 0 && unmapped[0].StripLabel == "(unmapped)", $"{unmapped.Count} unmapped input(s)");
     }
 
     // --- monitor dim and automation duck --------------------------------
