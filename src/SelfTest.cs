@@ -1,3 +1,6 @@
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json;
 using ValdaRel.Mixer;
 
 namespace ValdaRel.Mixer;
@@ -59,6 +62,7 @@ public static class SelfTest
 
         Section("Surface protocol");
         TestWebSocketAcceptKey();
+        TestControlServer();
 
         Section("Config validation");
         TestConfigRejectsDuplicateInputs();
@@ -770,6 +774,45 @@ public static class SelfTest
         Check("API JSON is camelCase (records included)",
             json.Contains("\"channel\"") && json.Contains("\"stripN\"") && json.Contains("\"stripLabel\"")
             && !json.Contains("\"Channel\"") && !json.Contains("\"StripLabel\""), json);
+    }
+
+    private static void TestControlServer()
+    {
+        const string name = "surface socket: set, spare, inputscan and meters";
+        var cfg = TestConfig();
+        var core = new MixerCore(cfg, Fs);
+        using var server = new ControlServer(cfg, core);
+        server.Start();
+        using var ws = new ClientWebSocket();
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        // The next message whose verb is (meters true) or is not (false) "meters".
+        JsonElement Next(bool meters)
+        {
+            var buf = new byte[1 << 16];
+            while (true)
+            {
+                int n = 0;
+                ValueWebSocketReceiveResult r;
+                do { r = ws.ReceiveAsync(buf.AsMemory(n), cts.Token).AsTask().Result; n += r.Count; } while (!r.EndOfMessage);
+                var m = JsonDocument.Parse(buf.AsMemory(0, n)).RootElement;
+                if ((m.GetProperty("verb").GetString() == "meters") == meters) return m;
+            }
+        }
+        JsonElement Ask(string cmd)
+        {
+            ws.SendAsync(Encoding.UTF8.GetBytes(cmd), WebSocketMessageType.Text, true, cts.Token).Wait();
+            return Next(false);
+        }
+        try
+        {
+            ws.ConnectAsync(new Uri($"ws://127.0.0.1:{server.Port}/"), cts.Token).Wait();
+            var on = Ask("""{"verb":"set","n":1,"live":true}""").GetProperty("channels")[0].GetProperty("on").GetBoolean();
+            var spare = Ask("""{"verb":"set","n":4,"live":true}""").GetProperty("verb").GetString();
+            var label = Ask("""{"verb":"inputscan"}""").GetProperty("inputs")[2].GetProperty("stripLabel").GetString();
+            Next(true);
+            Check(name, on && core.Snapshot()[0].On && spare == "spare" && label == "C", $"on={on}, spare verb={spare}, input 2 label={label}");
+        }
+        catch (Exception e) { Check(name, false, e.GetBaseException().Message); }
     }
 
     private static void TestConfigRejectsDuplicateInputs()
