@@ -165,3 +165,95 @@ public sealed class StaExecutor : IDisposable
         _queue.Dispose();
     }
 }
+
+/// <summary>
+/// Drives the core from the ASIO interface through NAudio's AsioOut: the recorded inputs are
+/// mixed in the buffer callback and the buses are handed back through <see cref="Read"/>.
+/// Every AsioOut call runs on one <see cref="StaExecutor"/>, as COM (ASIO) drivers require.
+/// </summary>
+public sealed class AsioEngine : IWaveProvider, IDisposable
+{
+    private readonly MixerConfig _cfg;
+    private readonly MixerCore _core;
+    private readonly int _inCh, _outCh;
+    private StaExecutor? _sta;
+    private AsioOut? _asio;
+    private int _frames;
+    private float[] _interleavedIn = Array.Empty<float>(), _interleavedOut = Array.Empty<float>();
+    private float[][] _inputs = Array.Empty<float[]>(), _outputs = Array.Empty<float[]>();
+
+    public AsioEngine(MixerConfig cfg, MixerCore core)
+    {
+        (_cfg, _core) = (cfg, core);
+        // inputs and outputs are sized separately, as in SimEngine.
+        _inCh = Math.Max(cfg.MaxInputChannelNeeded() + 1, 1);
+        _outCh = Math.Max(cfg.MaxOutputChannelNeeded() + 1, 1);
+        WaveFormat = WaveFormat.CreateIeeeFloatWaveFormat(cfg.Asio.SampleRate, _outCh);
+    }
+
+    // NAudio converts this float format to the driver's own sample type.
+    public WaveFormat WaveFormat { get; }
+
+    public void Start()
+    {
+        try
+        {
+            _sta = new StaExecutor("valdarel-asio");
+            _sta.Invoke(() =>
+            {
+                _asio = new AsioOut(_cfg.Asio.Driver);
+                _asio.AudioAvailable += OnAudioAvailable;
+                _asio.InitRecordAndPlayback(this, _inCh, _cfg.Asio.SampleRate);
+                Size(_asio.FramesPerBuffer);
+                _asio.Play();
+            });
+            Log.Info($"ASIO mode: driver '{_cfg.Asio.Driver}' at {_cfg.Asio.SampleRate} Hz, {_inCh} in / {_outCh} out, {_frames} frames/buffer.");
+        }
+        catch { Dispose(); throw; }
+    }
+
+    private void Size(int frames)
+    {
+        _frames = frames;
+        _interleavedIn = new float[frames * _inCh];
+        _interleavedOut = new float[frames * _outCh];
+        _inputs = Enumerable.Range(0, _inCh).Select(_ => new float[frames]).ToArray();
+        _outputs = Enumerable.Range(0, _outCh).Select(_ => new float[frames]).ToArray();
+    }
+
+    // The driver's buffer callback: de-interleave, mix, interleave for Read, which NAudio calls next.
+    private void OnAudioAvailable(object? sender, AsioAudioAvailableEventArgs e)
+    {
+        int frames = e.SamplesPerBuffer;
+        if (frames > _frames) Size(frames);   // only when the driver changes its buffer size
+        e.GetAsInterleavedSamples(_interleavedIn);
+        for (int ch = 0; ch < _inCh; ch++)
+            for (int n = 0; n < frames; n++) _inputs[ch][n] = _interleavedIn[n * _inCh + ch];
+        _core.Process(_inputs, _outputs, frames);
+        for (int ch = 0; ch < _outCh; ch++)
+            for (int n = 0; n < frames; n++) _interleavedOut[n * _outCh + ch] = _outputs[ch][n];
+    }
+
+    public int Read(byte[] buffer, int offset, int count)
+    {
+        Buffer.BlockCopy(_interleavedOut, 0, buffer, offset, count);
+        return count;
+    }
+
+    public void Dispose()
+    {
+        if (_sta is null) return;
+        try
+        {
+            _sta.Invoke(() =>
+            {
+                if (_asio?.PlaybackState == PlaybackState.Playing) _asio.Stop();
+                _asio?.Dispose();
+                _asio = null;
+            });
+        }
+        catch (Exception e) { Log.Error($"ASIO stop: {e.Message}"); }
+        _sta.Dispose();
+        _sta = null;
+    }
+}
