@@ -778,11 +778,14 @@ public static class SelfTest
 
     private static void TestControlServer()
     {
-        const string name = "surface socket: set, spare, inputscan and meters";
+        const string name = "surface socket: set, spare, inputscan, error and moving meters";
         var cfg = TestConfig();
         var core = new MixerCore(cfg, Fs);
         using var server = new ControlServer(cfg, core);
         server.Start();
+        // SimEngine feeds the core as under --simulate, so the meters must move.
+        using var sim = new SimEngine(cfg, core);
+        sim.Start();
         using var ws = new ClientWebSocket();
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
         // The next message whose verb is (meters true) or is not (false) "meters".
@@ -809,8 +812,9 @@ public static class SelfTest
             var on = Ask("""{"verb":"set","n":1,"live":true}""").GetProperty("channels")[0].GetProperty("on").GetBoolean();
             var spare = Ask("""{"verb":"set","n":4,"live":true}""").GetProperty("verb").GetString();
             var label = Ask("""{"verb":"inputscan"}""").GetProperty("inputs")[2].GetProperty("stripLabel").GetString();
-            Next(true);
-            Check(name, on && core.Snapshot()[0].On && spare == "spare" && label == "C", $"on={on}, spare verb={spare}, input 2 label={label}");
+            var error = Ask("""{"verb":"nope"}""").GetProperty("verb").GetString();
+            while (Next(true).GetProperty("channels")[0].GetDouble() == 0) { }
+            Check(name, on && core.Snapshot()[0].On && spare == "spare" && label == "C" && error == "error", $"on={on}, spare verb={spare}, input 2 label={label}, error verb={error}");
         }
         catch (Exception e) { Check(name, false, e.GetBaseException().Message); }
     }
@@ -844,5 +848,11 @@ public static class SelfTest
             Check("config rejects two strips sharing one ASIO input", false, "wrong exception: " + e.GetType().Name);
         }
         finally { try { File.Delete(path); } catch { } }
+
+        // The engines size their buffers from these: the highest input, and the highest output
+        // including the monitor and mix-minus pairs.
+        var studio = StudioConfig();
+        Check("config gives the inputs and outputs the engines need",
+            studio.MaxInputChannelNeeded() == 2 && studio.MaxOutputChannelNeeded() == 11);
     }
 }
