@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
@@ -20,7 +19,6 @@ public sealed class ControlServer : IDisposable
     private readonly MixerConfig _cfg;
     private readonly MixerCore _core;
     private readonly CancellationTokenSource _cts = new();
-    private readonly ConcurrentDictionary<WebSocket, byte> _sockets = new();
     private TcpListener? _listener;
 
     public ControlServer(MixerConfig cfg, MixerCore core) => (_cfg, _core) = (cfg, core);
@@ -65,9 +63,7 @@ public sealed class ControlServer : IDisposable
             await stream.WriteAsync(Encoding.ASCII.GetBytes(
                 $"HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: {AcceptKey(key)}\r\n\r\n"));
             using var ws = WebSocket.CreateFromStream(stream, isServer: true, subProtocol: null, keepAliveInterval: TimeSpan.FromSeconds(30));
-            _sockets[ws] = 0;
-            try { await Converse(ws); }
-            finally { _sockets.TryRemove(ws, out _); }
+            await Converse(ws);
         }
         catch (Exception) { /* a closed or failed socket ends its own loops only */ }
     }
@@ -77,7 +73,7 @@ public sealed class ControlServer : IDisposable
     {
         var head = new StringBuilder();
         var one = new byte[1];
-        while (!head.ToString().EndsWith("\r\n\r\n") && await stream.ReadAsync(one) == 1)
+        while (!(head.Length >= 4 && head.ToString(head.Length - 4, 4) == "\r\n\r\n") && await stream.ReadAsync(one) == 1)
             head.Append((char)one[0]);
         return head.ToString();
     }
@@ -88,7 +84,8 @@ public sealed class ControlServer : IDisposable
 
     private async Task Converse(WebSocket ws)
     {
-        // One send at a time: the meter feed and the answers share the socket.
+        // One send at a time: the meter feed and the answers share the socket. Disposing the
+        // server cancels `stop`, and a cancelled receive aborts the socket.
         using var gate = new SemaphoreSlim(1, 1);
         using var stop = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
         var meters = MeterLoop(ws, gate, stop.Token);
@@ -177,6 +174,5 @@ public sealed class ControlServer : IDisposable
     {
         _cts.Cancel();
         _listener?.Stop();
-        foreach (var ws in _sockets.Keys) ws.Abort();
     }
 }
