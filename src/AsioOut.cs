@@ -160,9 +160,9 @@ public sealed class StaExecutor : IDisposable
     {
         if (_queue.IsAddingCompleted) return;
         _queue.CompleteAdding();
-        // Queued actions still run before the thread exits; the join gives up after 10 seconds.
-        _thread.Join(TimeSpan.FromSeconds(10));
-        _queue.Dispose();
+        // Queued actions still run before the thread exits; the join gives up after 10 seconds,
+        // and then the queue is left to the pump to drain, not disposed under it.
+        if (_thread.Join(TimeSpan.FromSeconds(10))) _queue.Dispose();
     }
 }
 
