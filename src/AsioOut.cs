@@ -152,7 +152,7 @@ public sealed class StaExecutor : IDisposable
     public T Invoke<T>(Func<T> func)
     {
         T result = default!;
-        Invoke(() => result = func());
+        Invoke(() => { result = func(); });
         return result;
     }
 
