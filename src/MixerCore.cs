@@ -350,21 +350,21 @@ public sealed class MixerCore
 
         // Realtime LUFS observes the assembled PGM bus on the render thread. Advisory only —
         // nothing is written back.
-        _loudness.Process(_busL[0], _busR[0], frames);
+        _loudness.Process(_busL[BusPgm], _busR[BusPgm], frames);
 
         // Buses and meters are computed even while output.enabled is false; only the copy to
         // the output pairs depends on it.
         if (OutputEnabled)
         {
-            WriteBus(output, _cfg.Output.Pgm, _busL[0], _busR[0], frames);
-            WriteBus(output, _cfg.Output.Aud, _busL[1], _busR[1], frames);
-            WriteBus(output, _cfg.Output.Utl, _busL[2], _busR[2], frames);
-            WriteBus(output, _cfg.Output.Cue, _busL[3], _busR[3], frames);
+            WriteBus(output, _cfg.Output.Pgm, _busL[BusPgm], _busR[BusPgm], frames);
+            WriteBus(output, _cfg.Output.Aud, _busL[BusAud], _busR[BusAud], frames);
+            WriteBus(output, _cfg.Output.Utl, _busL[BusUtl], _busR[BusUtl], frames);
+            WriteBus(output, _cfg.Output.Cue, _busL[BusCue], _busR[BusCue], frames);
 
             // The headphone/monitor pair.
             if (_cfg.Monitor?.Enabled ?? false)
             {
-                WriteBus(output, _cfg.Monitor.Out, _busL[4], _busR[4], frames);
+                WriteBus(output, _cfg.Monitor.Out, _busL[BusMon], _busR[BusMon], frames);
             }
 
             foreach (var m in _mixMinus)
