@@ -209,8 +209,8 @@ public sealed class MixerCore
         {
             // Input columns beyond the mapped range are not metered, and input indices past the
             // array are skipped.
-            int peerCntIn = Math.Min(_inputCount, input.Length);
-            for (int s = 0; s < peerCntIn; s++)
+            int meteredInputs = Math.Min(_inputCount, input.Length);
+            for (int s = 0; s < meteredInputs; s++)
             {
                 var col = input[s];
                 if (col is null) continue;
@@ -233,9 +233,8 @@ public sealed class MixerCore
         bool logicEnabled = _cfg.MicLogic?.Enabled ?? false;
         if (logicEnabled && micLive)
         {
-            double dbTrim = _cfg.MicLogic.DuckDb;
             // DuckDb −12 gives a target of about 0.251.
-            duckTargetLin = (float)Math.Pow(10.0, dbTrim / 20.0);
+            duckTargetLin = (float)Math.Pow(10.0, _cfg.MicLogic.DuckDb / 20.0);
         }
 
         // Single ramp constant for both directions: attack to the full depth and release back to
@@ -243,7 +242,7 @@ public sealed class MixerCore
         double rampMs = Math.Max(1.0, _cfg.MicLogic?.RampMs ?? 120.0);
         // Applies both while ducking and while releasing; the 1 ms floor keeps the exponent
         // finite.
-        float logicReleaseAlpha = (float)Math.Exp(-1.0 / (_sampleRate * rampMs / 1000.0));
+        float duckAlpha = (float)Math.Exp(-1.0 / (_sampleRate * rampMs / 1000.0));
 
         for (int s = 0; s < _strips.Length; s++)
         {
@@ -255,8 +254,7 @@ public sealed class MixerCore
             if (ch0 is null) continue;
             float[] ch1 = strip.In.Length > 1 && strip.In[1] < input.Length ? input[strip.In[1]] : ch0;
 
-            float gainPos = strip.GainPos;
-            float targetLin = (float)FaderLaw.ToLinear(gainPos, fader);
+            float targetLin = (float)FaderLaw.ToLinear(strip.GainPos, fader);
             bool isOn = strip.On;
             bool toPgm = isOn && strip.Pgm;
             bool toAud = isOn && strip.Aud;
@@ -274,16 +272,16 @@ public sealed class MixerCore
             // of the On flag, so the feed level shows even on OFF strips.
             float framePeak = 0f;
 
-            var b0L = _busL[BusPgm]; var b0R = _busR[BusPgm];
-            var b1L = _busL[BusAud]; var b1R = _busR[BusAud];
-            var b2L = _busL[BusUtl]; var b2R = _busR[BusUtl];
-            var b3L = _busL[BusCue]; var b3R = _busR[BusCue];
+            var pgmL = _busL[BusPgm]; var pgmR = _busR[BusPgm];
+            var audL = _busL[BusAud]; var audR = _busR[BusAud];
+            var utlL = _busL[BusUtl]; var utlR = _busR[BusUtl];
+            var cueL = _busL[BusCue]; var cueR = _busR[BusCue];
 
             for (int n = 0; n < frames; n++)
             {
                 smoothedGain = targetLin + (smoothedGain - targetLin) * alpha;
                 // Ramps per sample, so MIC ON/OFF changes glide and never step.
-                smoothedDuck = duckTargetForChannel + (smoothedDuck - duckTargetForChannel) * logicReleaseAlpha;
+                smoothedDuck = duckTargetForChannel + (smoothedDuck - duckTargetForChannel) * duckAlpha;
 
                 float l = ch0[n];
                 float r = ch1[n];
@@ -293,11 +291,11 @@ public sealed class MixerCore
                 float outL = l * smoothedGain * smoothedDuck * monoFoldCoeff;
                 float outR = r * smoothedGain * smoothedDuck * monoFoldCoeff;
 
-                if (toPgm) { b0L[n] += outL; b0R[n] += outR; }
-                if (toAud) { b1L[n] += outL; b1R[n] += outR; }
-                if (toUtl) { b2L[n] += outL; b2R[n] += outR; }
+                if (toPgm) { pgmL[n] += outL; pgmR[n] += outR; }
+                if (toAud) { audL[n] += outL; audR[n] += outR; }
+                if (toUtl) { utlL[n] += outL; utlR[n] += outR; }
                 // CUE keeps the mono fold but no gain or duck.
-                if (toCue) { b3L[n] += l * monoFoldCoeff; b3R[n] += r * monoFoldCoeff; } // pre-gain, pre-duck, pre-mute — the off-air pre-fader/pre-mute audition source
+                if (toCue) { cueL[n] += l * monoFoldCoeff; cueR[n] += r * monoFoldCoeff; } // pre-gain, pre-duck, pre-mute — the off-air pre-fader/pre-mute audition source
             }
 
             // Mix-minus accumulation: a channel routed to PGM feeds every mix-minus bus except
@@ -314,7 +312,7 @@ public sealed class MixerCore
                     for (int n = 0; n < frames; n++)
                     {
                         gp = targetLin + (gp - targetLin) * alpha;
-                        sd = duckTargetForChannel + (sd - duckTargetForChannel) * logicReleaseAlpha;
+                        sd = duckTargetForChannel + (sd - duckTargetForChannel) * duckAlpha;
                         m.L[n] += ch0[n] * gp * sd * monoFoldCoeff;
                         m.R[n] += ch1[n] * gp * sd * monoFoldCoeff;
                     }
@@ -439,14 +437,14 @@ public sealed class MixerCore
     /// </summary>
     public InputReading[] InputScan()
     {
-        var inputStatic = new Dictionary<int, Strip>();
+        var ownerOf = new Dictionary<int, Strip>();
         foreach (var s in _strips)
-            foreach (var c in s.In) inputStatic[c] = s;   // last strip to map an input wins
+            foreach (var c in s.In) ownerOf[c] = s;   // last strip to map an input wins
 
         var raw = new InputReading[_inMeter.Length];
         for (int c = 0; c < _inMeter.Length; c++)
         {
-            inputStatic.TryGetValue(c, out var owner);
+            ownerOf.TryGetValue(c, out var owner);
             float peak = _inMeter[c];
             raw[c] = new InputReading(
                 Channel: c,
