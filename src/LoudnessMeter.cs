@@ -1,4 +1,4 @@
-// IpMixer — ITU-R BS.1770 K-weighted LUFS (F4.3). Realtime-only reads.
+// IpMixer — ITU-R BS.1770 K-weighted LUFS. Realtime-only reads.
 //
 // K-weighting = high-shelf (+4 dB @ 1681.97 Hz) then high-pass (38.14 Hz), run per channel,
 // each stage an Audio EQ Cookbook biquad in Direct Form I

@@ -5,7 +5,7 @@ using System.Threading;
 
 namespace ValdaRel.Mixer;
 
-// IpMixer — channel strips, 5-bus summing + metering (PROJECT.md F4.1/F4.2; schema v2).
+// IpMixer — channel strips, 5-bus summing + metering (schema v2).
 //
 // Signal path per strip: In[0] and In[1] (In[0] again when there is no second input) → × smoothed
 // fader gain × the channel's smoothed duck multiplier × mono fold (−3 dB when the strip has a
@@ -102,7 +102,7 @@ public sealed class MixerCore
 
     private readonly float _releasePerSample;
 
-    // Realtime K-weighted LUFS meter (PROJECT.md F4.3) — observes the assembled PGM bus
+    // Realtime K-weighted LUFS meter — observes the assembled PGM bus
     // buffer. Advisory: read-only consumer of the buffer, no effect on the mix.
     private readonly LoudnessMeter _loudness;
     public LoudnessMeter Loudness => _loudness;

@@ -6,7 +6,7 @@ using ValdaRel.Mixer;
 namespace ValdaRel.Mixer;
 
 /// <summary>
-/// Self-test A — the mixer engine and control surface, proved without ASIO
+/// Self-test — the mixer engine and control surface, proved without ASIO
 /// hardware and without audio I/O. Runs as <c>--self-test</c>.
 ///
 /// WHAT THIS PROVES: the fader law, bus routing (P/G/M and CUE), channel
@@ -28,21 +28,21 @@ public static class SelfTest
         Console.WriteLine($"sample rate {Fs} Hz");
         Console.WriteLine();
 
-        Section("Fader law (5b.3)");
+        Section("Fader law");
         TestFaderLaw();
 
-        Section("Channel mapping — no off-by-one, no bleed (5b.1)");
+        Section("Channel mapping — no off-by-one, no bleed");
         TestChannelMapping();
 
-        Section("Buses: isolation, summing, un-assign (5b.2)");
+        Section("Buses: isolation, summing, un-assign");
         TestBusIsolation();
         TestBusSumming();
         TestUnassign();
 
-        Section("CUE / PFL (5b.4)");
+        Section("CUE / PFL");
         TestCue();
 
-        Section("Loudness — EBU Tech 3401 / BS.1770-4 (5b.5)");
+        Section("Loudness — EBU Tech 3401 / BS.1770-4");
         TestLoudnessCalibration();
         TestLoudnessDoubling();
         TestLoudnessSilence();
@@ -51,13 +51,13 @@ public static class SelfTest
         Section("Air-safety gate");
         TestOutputGate();
 
-        Section("Input scanner (channel-map verification, 5b.1)");
+        Section("Input scanner (channel-map verification)");
         TestInputScan();
 
-        Section("Mic logic: monitor dim + automation duck (step 6)");
+        Section("Mic logic: monitor dim + automation duck");
         TestMicLogic();
 
-        Section("Mix-minus (step 6)");
+        Section("Mix-minus");
         TestMixMinus();
 
         Section("Surface protocol");
@@ -530,7 +530,7 @@ public static class SelfTest
 
     /// <summary>
     /// A config with a monitor, both mic-logic sections and one mix-minus,
-    /// for the step-6 tests.
+    /// for the mic-logic and mix-minus tests.
     /// </summary>
     private static MixerConfig StudioConfig()
     {
@@ -559,8 +559,8 @@ public static class SelfTest
 
     /// <summary>
     /// The scanner the configuration screen uses to find the right ASIO
-    /// channel — 5b.1's manual definition of done ("Headphone Mix
-    /// reported against the correct scanner input channel").
+    /// channel, so that a feed such as "Headphone Mix" is
+    /// reported against the correct scanner input channel.
     /// </summary>
     private static void TestInputScan()
     {
