@@ -1,7 +1,6 @@
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
-using ValdaRel.Mixer;
 
 namespace ValdaRel.Mixer;
 
@@ -268,12 +267,12 @@ public static class SelfTest
         var cfg = TestConfig();
         var (input, output) = Buffers(4, 8, 256);
         // Channel 1 (in 0): open, and assigned to exactly one of PGM/AUD/UTL at a time.
-        var routes = new[] { (bus: 0, name: "PGM", out0: 0), (bus: 1, name: "AUD", out0: 2), (bus: 2, name: "UTL", out0: 4) };
+        var routes = new[] { (bus: MixerCore.BusPgm, name: "PGM", out0: 0), (bus: MixerCore.BusAud, name: "AUD", out0: 2), (bus: MixerCore.BusUtl, name: "UTL", out0: 4) };
         foreach (var (bus, name, _) in routes)
         {
             var core = new MixerCore(cfg, Fs);
             core.TrySet(1, live: true,
-                pgm: bus == 0, aud: bus == 1, utl: bus == 2, cue: false, fader: 0.75);
+                pgm: bus == MixerCore.BusPgm, aud: bus == MixerCore.BusAud, utl: bus == MixerCore.BusUtl, cue: false, fader: 0.75);
             double ph = 0;
             Run(core, input, output, 40, 256, _ => FillSine(input[0], 1000, 0.5, ref ph));
             var peak = core.BusPeakRaw(bus, 0);
@@ -305,7 +304,7 @@ public static class SelfTest
         // Use RAW meters: the post-fader meter always reads fader x gain, which
         // would mask the arithmetic sum this test exists to check.
         var expected = 0.25 / Math.Sqrt(2);
-        var sum = core.BusPeakRaw(0, 0);
+        var sum = core.BusPeakRaw(MixerCore.BusPgm, 0);
         Near("two channels sum on PGM", sum, expected * 2, 0.005);
         Check("summing does not clip at sensible levels", sum < 1.0, $"peak = {sum:F4}");
 
@@ -313,7 +312,7 @@ public static class SelfTest
         // mistakes would do exactly that).
         core.TrySet(2, live: false, pgm: null, aud: null, utl: null, cue: null, fader: null);
         Run(core, input, output, 60, 256, _ => { FillSine(input[0], 1000, 0.25, ref p1); FillSine(input[1], 1000, 0.25, ref p2); });
-        Near("turning one channel off leaves the other", core.BusPeakRaw(0, 0), expected, 0.005);
+        Near("turning one channel off leaves the other", core.BusPeakRaw(MixerCore.BusPgm, 0), expected, 0.005);
     }
 
     private static void TestUnassign()
@@ -325,15 +324,15 @@ public static class SelfTest
         var (input, output) = Buffers(4, 8, 256);
         double p1 = 0;
         Run(core, input, output, 40, 256, _ => FillSine(input[0], 1000, 0.5, ref p1));
-        Check("channel on both PGM and AUD", core.BusPeakRaw(0, 0) > 0.3 && core.BusPeakRaw(1, 0) > 0.3);
+        Check("channel on both PGM and AUD", core.BusPeakRaw(MixerCore.BusPgm, 0) > 0.3 && core.BusPeakRaw(MixerCore.BusAud, 0) > 0.3);
 
         // Un-assign from AUD while on air.
         core.TrySet(1, live: null, pgm: null, aud: false, utl: null, cue: null, fader: null);
         // Ten blocks are enough to flush the AUD meter to below 1e-6, which requires the un-assign
         // to take effect with no long fade.
         Run(core, input, output, 10, 256, _ => FillSine(input[0], 1000, 0.5, ref p1));
-        Check("un-assigning AUD removes it immediately", core.BusPeakRaw(1, 0) < 1e-6, $"AUD peak = {core.BusPeakRaw(1, 0):E2}");
-        Check("un-assigning AUD leaves PGM untouched", core.BusPeakRaw(0, 0) > 0.3);
+        Check("un-assigning AUD removes it immediately", core.BusPeakRaw(MixerCore.BusAud, 0) < 1e-6, $"AUD peak = {core.BusPeakRaw(MixerCore.BusAud, 0):E2}");
+        Check("un-assigning AUD leaves PGM untouched", core.BusPeakRaw(MixerCore.BusPgm, 0) > 0.3);
     }
 
     /// <summary>
@@ -355,8 +354,8 @@ public static class SelfTest
 
         // Unity (0.75 law position) gain on 0.5 amplitude = 0.3536.
         var expected = 0.5 / Math.Sqrt(2);
-        var cue = core.BusPeakRaw(3, 0);
-        var pgm = core.BusPeakRaw(0, 0);
+        var cue = core.BusPeakRaw(MixerCore.BusCue, 0);
+        var pgm = core.BusPeakRaw(MixerCore.BusPgm, 0);
         Check("CUE works with the fader closed and channel OFF", cue > 0.3, $"CUE peak = {cue:F4}");
         Check("CUE does not leak into PGM", pgm < 1e-6, $"PGM peak = {pgm:E2}");
         Near("CUE is pre-fader (unity)", cue, expected, 0.005);
@@ -369,13 +368,13 @@ public static class SelfTest
         // Copying input 0 into input 1 makes both strips carry identical samples, so the CUE sum
         // is exactly double (0.7071 expected).
         Run(core2, input, output, 40, 256, _ => { FillSine(input[0], 1000, 0.5, ref shared); Array.Copy(input[0], input[1], 256); });
-        Near("multiple CUEs sum", core2.BusPeakRaw(3, 0), expected * 2, 0.01);
+        Near("multiple CUEs sum", core2.BusPeakRaw(MixerCore.BusCue, 0), expected * 2, 0.01);
 
         // Clearing every CUE silences the CUE bus.
         core2.TrySet(1, null, null, null, null, cue: false, null);
         core2.TrySet(2, null, null, null, null, cue: false, null);
         Run(core2, input, output, 10, 256, _ => { FillSine(input[0], 1000, 0.5, ref shared); Array.Copy(input[0], input[1], 256); });
-        Check("clearing all CUEs silences the CUE bus", core2.BusPeakRaw(3, 0) < 1e-6, $"CUE peak = {core2.BusPeakRaw(3, 0):E2}");
+        Check("clearing all CUEs silences the CUE bus", core2.BusPeakRaw(MixerCore.BusCue, 0) < 1e-6, $"CUE peak = {core2.BusPeakRaw(MixerCore.BusCue, 0):E2}");
     }
 
     // --- loudness -----------------------------------------------------
@@ -615,10 +614,10 @@ public static class SelfTest
         core.TrySet(3, live: true, pgm: true, aud: false, utl: false, cue: false, fader: 0.75);
         double pAuto = 0;
         Run(core, input, output, 300, frames, _ => FillSine(input[2], 1000, 0.4, ref pAuto));
-        var pgm = core.BusPeakRaw(0, 0);
-        var mon = core.BusPeakRaw(4, 0);
+        var pgm = core.BusPeakRaw(MixerCore.BusPgm, 0);
+        var mon = core.BusPeakRaw(MixerCore.BusMon, 0);
         Check("no mic live: MicLive is false", core.MicLive == false);
-        // Bus index 4 is read here as the monitor feed; with no mic live it must equal programme
+        // BusMon is read here as the monitor feed; with no mic live it must equal programme
         // within 0.001.
         Near("no mic live: monitor carries programme unchanged", mon, pgm, 0.001);
 
@@ -631,25 +630,25 @@ public static class SelfTest
             FillSine(input[2], 1000, 0.4, ref pAuto);
         });
         Check("mic open: MicLive is true", core.MicLive);
-        var monOpen = core.BusPeakRaw(4, 0);
+        var monOpen = core.BusPeakRaw(MixerCore.BusMon, 0);
         // An exact zero is required because StudioConfig sets the dim to -60 dB, which this engine
         // is expected to treat as full mute.
         Check("mic open: monitor feed is fully muted (no feedback path)", monOpen == 0f, $"monitor peak = {monOpen:E2}");
         // And programme itself is NOT muted — the mic still airs, just not back
         // through the studio speakers.
-        Check("mic open: programme is NOT muted", core.BusPeakRaw(0, 0) > 0.1, $"PGM peak = {core.BusPeakRaw(0, 0):F4}");
+        Check("mic open: programme is NOT muted", core.BusPeakRaw(MixerCore.BusPgm, 0) > 0.1, $"PGM peak = {core.BusPeakRaw(MixerCore.BusPgm, 0):F4}");
 
         // --- 3. Mic open: a non-listed channel ducks, automation included -----
         var openCore = new MixerCore(cfg, Fs);
         openCore.TrySet(3, live: true, pgm: true, aud: false, utl: false, cue: false, fader: 0.75);
         double p1 = 0;
         Run(openCore, input, output, 300, frames, _ => FillSine(input[2], 1000, 0.4, ref p1));
-        var beforeDuck = openCore.BusPeakRaw(0, 0);
+        var beforeDuck = openCore.BusPeakRaw(MixerCore.BusPgm, 0);
 
         // Now open the mic (not routed to PGM) and let the 50 ms ramp land.
         openCore.TrySet(1, live: true, pgm: false, aud: false, utl: false, cue: false, fader: 0.75);
         Run(openCore, input, output, 400, frames, _ => { FillSine(input[0], 300, 0.3, ref pMic); FillSine(input[2], 1000, 0.4, ref p1); });
-        var afterDuck = openCore.BusPeakRaw(0, 0);
+        var afterDuck = openCore.BusPeakRaw(MixerCore.BusPgm, 0);
         var ratioDb = 20 * Math.Log10(afterDuck / beforeDuck);
         // Channel 3 is in duckChannels and -12 dB is the configured duckDb; 400 blocks (about 2.1
         // s) is far past the 50 ms ramp.
@@ -658,8 +657,8 @@ public static class SelfTest
         // Close the mic: the duck must come back out.
         openCore.TrySet(1, live: false, pgm: null, aud: null, utl: null, cue: null, fader: null);
         Run(openCore, input, output, 400, frames, _ => FillSine(input[2], 1000, 0.4, ref p1));
-        Near("closing the mic releases the duck", openCore.BusPeakRaw(0, 0), beforeDuck, 0.005);
-        Check("closing the mic restores the monitor feed", openCore.BusPeakRaw(4, 0) > 0.1, $"monitor peak = {openCore.BusPeakRaw(4, 0):F4}");
+        Near("closing the mic releases the duck", openCore.BusPeakRaw(MixerCore.BusPgm, 0), beforeDuck, 0.005);
+        Check("closing the mic restores the monitor feed", openCore.BusPeakRaw(MixerCore.BusMon, 0) > 0.1, $"monitor peak = {openCore.BusPeakRaw(MixerCore.BusMon, 0):F4}");
 
         // --- 4. Dim: the dB amount is honoured ---------------------------------
         // A -12 dB dim setting must attenuate, not mute. Effective dim on
@@ -672,10 +671,10 @@ public static class SelfTest
         dimCore.TrySet(3, live: true, pgm: true, aud: false, utl: false, cue: false, fader: 0.75);
         double pD = 0;
         Run(dimCore, input, output, 300, frames, _ => FillSine(input[2], 1000, 0.4, ref pD));
-        var beforeMon = dimCore.BusPeakRaw(4, 0);
+        var beforeMon = dimCore.BusPeakRaw(MixerCore.BusMon, 0);
         dimCore.TrySet(1, live: true, pgm: false, aud: false, utl: false, cue: false, fader: 0.75);
         Run(dimCore, input, output, 400, frames, _ => { FillSine(input[0], 300, 0.3, ref pMic); FillSine(input[2], 1000, 0.4, ref pD); });
-        var dimmed = dimCore.BusPeakRaw(4, 0);
+        var dimmed = dimCore.BusPeakRaw(MixerCore.BusMon, 0);
         Check("a -12 dB monitor setting dims rather than mutes", dimmed > 0f, $"monitor peak = {dimmed:E2}");
         Near("the -12 dB dim is applied on top of the duck",
             20 * Math.Log10(dimmed / beforeMon), -24.0, 0.4, " dB");
@@ -685,13 +684,13 @@ public static class SelfTest
         rampCore.TrySet(3, live: true, pgm: true, aud: false, utl: false, cue: false, fader: 0.75);
         double p2 = 0;
         Run(rampCore, input, output, 300, frames, _ => FillSine(input[2], 1000, 0.4, ref p2));
-        var before = rampCore.BusPeakRaw(0, 0);
+        var before = rampCore.BusPeakRaw(MixerCore.BusPgm, 0);
         rampCore.TrySet(1, live: true, pgm: false, aud: false, utl: false, cue: false, fader: 0.75);
         // ONE block into the mic: at 5.3 ms of a 50 ms ramp only a fraction of
         // the -12 dB has been applied. A step change would already be at
         // -12 dB here. That is what "ramps rather than stepping" means.
         Run(rampCore, input, output, 1, frames, _ => { FillSine(input[0], 300, 0.3, ref pMic); FillSine(input[2], 1000, 0.4, ref p2); });
-        var afterOneBlock = rampCore.BusPeakRaw(0, 0);
+        var afterOneBlock = rampCore.BusPeakRaw(MixerCore.BusPgm, 0);
         Check("the duck ramps rather than stepping", afterOneBlock > before * 0.5,
             $"after one 5.3 ms block: {20 * Math.Log10(afterOneBlock / before):F1} dB of the eventual -12");
     }
@@ -741,7 +740,7 @@ public static class SelfTest
         double pOnly = 0;
         Run(core2, input, output, 300, frames, _ => FillSine(input[1], 2000, 0.3, ref pOnly));
 
-        var pgmWithCaller = core2.BusPeakRaw(0, 0);
+        var pgmWithCaller = core2.BusPeakRaw(MixerCore.BusPgm, 0);
         var ownMixMinus = core2.MixMinusScan()[0].MeterL;
         Check("phone alone: PGM has the caller", pgmWithCaller > 0.1, $"PGM = {pgmWithCaller:F4}");
         Check("phone alone: the caller's own feed is SILENT (no self-hearing)",
@@ -769,7 +768,7 @@ public static class SelfTest
         // The meter feed MUST reach the surface, so the API serializer has
         // to camelCase RECORD members — PascalCase here would leave every
         // meter dead at zero.
-        var json = System.Text.Json.JsonSerializer.Serialize(
+        var json = JsonSerializer.Serialize(
             new InputReading(3, 0.5, -6, 0.9, 2, "mic2", "MIC 2", "M"), ControlServer.ApiJson);
         Check("API JSON is camelCase (records included)",
             json.Contains("\"channel\"") && json.Contains("\"stripN\"") && json.Contains("\"stripLabel\"")
